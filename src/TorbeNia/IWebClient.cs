@@ -1,0 +1,22 @@
+using System.Net;
+using System.Windows;
+
+namespace TorbeNia
+{
+    internal class IWebClient
+    {
+        public static byte[] DownloadBytes(string url)
+        {
+            byte[] data;
+            using (WebClient wc = new WebClient())
+            {
+                wc.Headers.Add("Accept: text/html, application/xhtml+xml, */*");
+                wc.Headers.Add("User-Agent: Mozilla/5.0 (compatible; MSIE 9.0; Windows NT 6.1; WOW64; Trident/5.0)");
+                 data = wc.DownloadData(url);
+            }
+
+            return data;
+        }
+
+    }
+}
