@@ -399,7 +399,7 @@ namespace SysaTia_Patcher_V3_WPF
             if (!isPatcherUpdate)
             {
                 string unifiedName = entry.Value.FileName.Replace('\\', '/').TrimStart('/').ToLower();
-                if (tweakFiles.TryGetValue(unifiedName, out OptionsControl.TweakInfo? tweakInfo) && tweakInfo.active)
+                if (tweakFiles.TryGetValue(unifiedName, out OptionsControl.TweakInfo tweakInfo) && tweakInfo.active)
                 {
                     // complex tweak file
                     if (unifiedName.StartsWith(tweakInfo.path.ToLower()))

@@ -115,7 +115,7 @@ namespace TorbeNia
 
             var info = new ProcessStartInfo(childFile)
             {
-                Arguments = " -wait",
+                Arguments = " -wait ",
             };
 
             for (int i = 0; i < args.Length; i++)

@@ -179,7 +179,8 @@ namespace TorbeNia
         {
             var request = new HttpRequestMessage(HttpMethod.Head, url);
             using var response = await _client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead);
-            return response.Content.Headers.ContentLength;
+            // An error page has a length of its own, so a part that doesn't exist has none.
+            return response.IsSuccessStatusCode ? response.Content.Headers.ContentLength : null;
         }
 
         private bool IsFileValid(string fileName, byte[] hash)

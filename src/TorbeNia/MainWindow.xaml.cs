@@ -45,6 +45,9 @@ namespace TorbeNia
         public MainWindow() {
             InitializeComponent();
 
+            // Set before DataContext: the property raises no change notification, so a binding
+            // reads it only when the DataContext is set.
+            LblNews_ClickCommand = new RelayCommand<int?>(LblNews_Click);
             // Bindings such as LblNews_ClickCommand resolve against this window.
             DataContext = this;
 
@@ -100,7 +103,6 @@ namespace TorbeNia
                 CurrentLauncherFilename = currentFilename;
             }
 
-            LblNews_ClickCommand = new RelayCommand<int?>(LblNews_Click);
             // Takes RunUpdater or RunInstaller off the queue. The server list worker started above
             // runs alongside it, and its completion handler calls ProcessQueueCommand again.
             ProcessQueueCommand();
