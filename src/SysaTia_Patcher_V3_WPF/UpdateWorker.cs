@@ -102,6 +102,7 @@ namespace SysaTia_Patcher_V3_WPF
                         return;
                     }
 
+                    DoRedists();
                     DoCleanup();
                     // Now the update is finished
                 }
