@@ -95,6 +95,7 @@ namespace SysaTia_Patcher_V3_WPF
                                 ReportProgress(100, new UpdateWorkerProgressState() { state = UpdateWorkerState.Failed });
                                 return;
                         }
+                        procs.ForEach(proc => proc.Dispose());
                     }
                     // Do update
                     if (!DoUpdate())
@@ -251,10 +252,10 @@ namespace SysaTia_Patcher_V3_WPF
 
             int currentFileNum = 0;
             var totalFileNum = files.Files.Count;
-            updateState.filesLeft = totalFileNum + 1 - currentFileNum;
+            updateState.filesLeft = totalFileNum - currentFileNum;
 
             if (totalFileNum != 0)
-                ReportProgress(100 * currentFileNum++ / totalFileNum, updateState);
+                ReportProgress(100 * currentFileNum / totalFileNum, updateState);
 
             var backgroundTasks = new Task[4];
 
@@ -290,6 +291,9 @@ namespace SysaTia_Patcher_V3_WPF
                         // Wait for any to free up if looped through all tasks
                         if (backTaskIdx == backgroundTasks.Length)
                             backTaskIdx = Task.WaitAny(backgroundTasks);
+                        // A failed task keeps its slot, so that the WaitAll below throws its error
+                        if (backgroundTasks[backTaskIdx]?.IsFaulted == true)
+                            break;
                         backgroundTasks[backTaskIdx] = Task.Run(() =>
                         {
                             try
@@ -316,12 +320,12 @@ namespace SysaTia_Patcher_V3_WPF
                         Log.PublishDebugLog("Patching failed during patcher update");
                         try
                         {
-                            foreach (VerInfoEntry entryN in updatedFiles.Files.Values)
+                            foreach (VerInfoEntry entryN in updatedFiles.Files.Values.Append(entry.Value))
                             {
                                 string filePathOrig = Path.Combine(Environment.CurrentDirectory, entryN.FileName.Replace('\\', '/').TrimStart('/'));
                                 string filePathTarget = filePathOrig + ".tmp";
 
-                                if (File.Exists(filePathOrig))
+                                if (File.Exists(filePathOrig) && File.Exists(filePathTarget))
                                 {
                                     File.Delete(filePathOrig);
                                 }
@@ -432,6 +436,7 @@ namespace SysaTia_Patcher_V3_WPF
             }
 
             // Retry server fetch in case of errors
+            bool backedUp = false;
             for (int fetchCtr = 0; fetchCtr < 3; fetchCtr++)
             {
                 var filePackedPath = Fetcher.FetchFileFromServer(entry.Value.FileName, entry.Value.FileHash);
@@ -441,8 +446,8 @@ namespace SysaTia_Patcher_V3_WPF
                     if (string.IsNullOrEmpty(realPath))
                         realPath = filePackedPath.Replace(".pack", "");
 
-                    // If patcher update, create temporary file for later removal once done
-                    if (isPatcherUpdate)
+                    // If patcher update, create temporary file for later removal once done; a retry keeps it
+                    if (isPatcherUpdate && !backedUp)
                     {
                         string filePathTarget = realPath + ".tmp";
                         if (File.Exists(filePathTarget))
@@ -450,6 +455,7 @@ namespace SysaTia_Patcher_V3_WPF
 
                         if (File.Exists(realPath))
                             File.Move(realPath, filePathTarget);
+                        backedUp = true;
                     }
 
                     try
@@ -484,6 +490,10 @@ namespace SysaTia_Patcher_V3_WPF
                     Log.PublishLog($"Failed to patch file: {entry.Key}, hash: {actualHash}, should be: {entry.Value.FileHash}");
                 }
             }
+
+            // The patcher update rolls back and does not relaunch
+            if (isPatcherUpdate)
+                throw new Exception($"Failed to patch file: {entry.Key}");
         }
 
         private bool TestFiles(VerInfo verInfo)
@@ -634,6 +644,8 @@ namespace SysaTia_Patcher_V3_WPF
                     }
                 }
             }
+            foreach (Process process in processes.Except(procs))
+                process.Dispose();
             return procs;
         }
     }

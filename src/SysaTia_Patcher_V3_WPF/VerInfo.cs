@@ -107,7 +107,7 @@ namespace SysaTia_Patcher_V3_WPF
                     {
                         FileName = name,
                         FileHash = hash,
-                        FileLength = int.Parse(length)
+                        FileLength = long.Parse(length)
                     };
 
                     if (verInfoEntry.FileName.StartsWith("-"))

@@ -5,6 +5,6 @@ namespace SysaTia_Patcher_V3_WPF
         public string FileName { get; set; }
         public string FileHash { get; set; }
         public FileInfo FileInfo { get; set; }
-        public int FileLength { get; set; }
+        public long FileLength { get; set; }
     }
 }

@@ -25,7 +25,8 @@ namespace TorbeNia
             {
                 if (!File.Exists(@".\configuration.xml"))
                 {
-                    string ConfigurationPlain = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("TorbeNia.Resources.configuration_origin.xml")).ReadToEnd();
+                    using StreamReader reader = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("TorbeNia.Resources.configuration_origin.xml"));
+                    string ConfigurationPlain = reader.ReadToEnd();
                     ConfigurationDocument = new XmlDocument();
                     ConfigurationDocument.LoadXml(ConfigurationPlain);
 
@@ -90,6 +91,7 @@ namespace TorbeNia
             catch (Exception ex)
             {
                 Log.PublishExceptionLog(ex);
+                ReturnValue = defaultValue;
             }
             return ReturnValue;
 

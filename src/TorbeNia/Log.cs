@@ -40,7 +40,7 @@ namespace TorbeNia
                         $"A system exception has been thrown:\n{e.Message}\n" +
                         $"Original message:\n{message}", "SysaTiaLauncher::Log::PublishLog", MessageBoxButton.OK, MessageBoxImage.Error);
                 
-                Application.Current.Shutdown();
+                Application.Current.Dispatcher.Invoke(() => Application.Current.Shutdown());
 
                 return false;
             }

@@ -80,6 +80,7 @@ namespace TorbeNia
             serverInfoLoaderWorker = new BackgroundWorker();
             serverInfoLoaderWorker.DoWork += ServerInfoLoader_DoWork;
             serverInfoLoaderWorker.ProgressChanged += ServerInfoLoader_ProgressChanged;
+            serverInfoLoaderWorker.RunWorkerCompleted += ServerInfoLoader_RunWorkerCompleted;
             serverInfoLoaderWorker.WorkerReportsProgress = true;
 
             if (Directory.Exists("system")) {
@@ -104,7 +105,8 @@ namespace TorbeNia
             }
 
             // Takes RunUpdater or RunInstaller off the queue. The server list worker started above
-            // runs alongside it, and its completion handler calls ProcessQueueCommand again.
+            // runs alongside it, and its completion handler calls ProcessQueueCommand again unless
+            // the updater is still running.
             ProcessQueueCommand();
         }
 
@@ -210,7 +212,11 @@ namespace TorbeNia
                 UpdateServerList();
             }
             UpdateNews();
-            ProcessQueueCommand();
+            // While the updater runs, its own completion handler takes the next command, such as
+            // a queued relaunch.
+            if (!UpdateWorkerInstance.IsBusy) {
+                ProcessQueueCommand();
+            }
         }
         public void UpdateServerList()
         {
@@ -302,9 +308,9 @@ namespace TorbeNia
             if (i == 0)
                 return $"{bytes} {Suffix[i]}";
 
-            // The remainder divided by 100 is printed after the point. A remainder of 512 becomes
-            // "5".
-            return $"{bytes}.{(dblSByte / 100)} {Suffix[i]}";
+            // The remainder in tenths of the unit is printed after the point. A remainder of 512
+            // becomes "5".
+            return $"{bytes}.{(dblSByte * 10 / 1024)} {Suffix[i]}";
         }
 
         #endregion
@@ -617,6 +623,16 @@ namespace TorbeNia
             EnableAllServerInfo();
         }
 
+        private void ServerInfoLoader_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        {
+            // Stats that failed to load, or of a server with no stats, stay hidden, but another
+            // server can still be picked.
+            if (e.Error != null) {
+                Log.PublishExceptionWarning(e.Error, false);
+            }
+            cbServerSelection.Visibility = Visibility.Visible;
+        }
+
         public void DisableAllServerInfo() {
             lblTop1Guild.Visibility = Visibility.Hidden;
             lblTop2Guild.Visibility = Visibility.Hidden;
@@ -649,9 +665,9 @@ namespace TorbeNia
                 // and this range check skips that case.
                 if (cbServerSelection.SelectedIndex >= 0
                      && cbServerSelection.SelectedIndex < ServerCollection.LoadedServerCollectionList.Count) {
-                    // This also hides the selector. It reappears only when
-                    // ServerInfoLoader_ProgressChanged receives a non-null result, so a second
-                    // selection cannot start the loader while it is still busy.
+                    // This also hides the selector. It reappears when
+                    // ServerInfoLoader_ProgressChanged receives a non-null result or the loader
+                    // completes, so a second selection cannot start the loader while it is busy.
                     DisableAllServerInfo();
                     ServerCollection.SelectedCollection = ServerCollection.LoadedServerCollectionList[cbServerSelection.SelectedIndex];
                     serverInfoLoaderWorker.RunWorkerAsync(ServerCollection.SelectedCollection.Key);
@@ -789,7 +805,7 @@ namespace TorbeNia
                         ids.Add(item.ThreadId);
                         createdAt.Add(item.ThreadCreatedAt);
                     }
-                } catch (System.Net.WebException) {
+                } catch (Exception) {
 
                 }
                 // Fill with empty cells

@@ -237,7 +237,7 @@ namespace TorbeNia
         }
 
         /// <summary>
-        /// The flag is set and saved before the swap, so it changes even if the swap throws.
+        /// The flag is set and saved after the swap, so a failed swap leaves it as it was.
         /// </summary>
         private void btn_AnimationTweakDW_Click(object sender, RoutedEventArgs e)
         {
@@ -245,10 +245,10 @@ namespace TorbeNia
             btn_AnimationTweakDW.IsEnabled = false;
             btn_AnimationTweakVanilla.Content = "SELECT";
             btn_AnimationTweakVanilla.IsEnabled = true;
-            Properties.Settings.Default.AnimationTweak = true;
-            Properties.Settings.Default.Save( );
             try {
                 SwapTweakFiles( animation_tweak );
+                Properties.Settings.Default.AnimationTweak = true;
+                Properties.Settings.Default.Save( );
                 MessageBox.Show("You have sucessfully switched to the Animation Tweak!", "Launcher::Options", MessageBoxButton.OK, MessageBoxImage.Information);
             } catch (Exception exc) {
                 MessageBox.Show(exc.Message, "Launcher::Options", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -263,10 +263,10 @@ namespace TorbeNia
             btn_AnimationTweakVanilla.IsEnabled = false;
             btn_AnimationTweakDW.Content = "SELECT";
             btn_AnimationTweakDW.IsEnabled = true;
-            Properties.Settings.Default.AnimationTweak = false;
-            Properties.Settings.Default.Save( );
             try {
                 SwapTweakFiles( animation_tweak );
+                Properties.Settings.Default.AnimationTweak = false;
+                Properties.Settings.Default.Save( );
                 MessageBox.Show("You have sucessfully switched to the Vanilla Animation!", "Launcher::Options", MessageBoxButton.OK, MessageBoxImage.Information);
             } catch (Exception exc) {
                 MessageBox.Show(exc.Message, "Launcher::Options", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -283,10 +283,10 @@ namespace TorbeNia
             btn_NoGlow.IsEnabled = false;
             btn_WeaponGlowTweak.Content = "SELECT";
             btn_WeaponGlowTweak.IsEnabled = true;
-            Properties.Settings.Default.GlowTweak = false;
-            Properties.Settings.Default.Save( );
             try {
                 SwapTweakFiles( weapon_glow_tweak );
+                Properties.Settings.Default.GlowTweak = false;
+                Properties.Settings.Default.Save( );
                 MessageBox.Show("You have sucessfully switched to the Vanilla Glow!", "Launcher::Options", MessageBoxButton.OK, MessageBoxImage.Information);
             } catch (Exception exc) {
                 MessageBox.Show(exc.Message, "Launcher::Options", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -300,10 +300,10 @@ namespace TorbeNia
             btn_WeaponGlowTweak.IsEnabled = false;
             btn_NoGlow.Content = "SELECT";
             btn_NoGlow.IsEnabled = true;
-            Properties.Settings.Default.GlowTweak = true;
-            Properties.Settings.Default.Save( );
             try {
                 SwapTweakFiles( weapon_glow_tweak );
+                Properties.Settings.Default.GlowTweak = true;
+                Properties.Settings.Default.Save( );
                 MessageBox.Show("You have sucessfully switched to the No Weapon Glow!", "Launcher::Options", MessageBoxButton.OK, MessageBoxImage.Information);
             } catch (Exception exc) {
                 MessageBox.Show(exc.Message, "Launcher::Options", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -320,10 +320,10 @@ namespace TorbeNia
             btn_NoRingGlow.IsEnabled = false;
             btn_RingGlow.Content = "SELECT";
             btn_RingGlow.IsEnabled = true;
-            Properties.Settings.Default.RingGlowTweak = true;
-            Properties.Settings.Default.Save( );
             try {
                 SwapTweakFiles( ring_glow_tweak );
+                Properties.Settings.Default.RingGlowTweak = true;
+                Properties.Settings.Default.Save( );
                 MessageBox.Show("You have sucessfully switched to the No Ring Glow!", "Launcher::Options", MessageBoxButton.OK, MessageBoxImage.Information);
             } catch (Exception exc) {
                 MessageBox.Show(exc.Message, "Launcher::Options", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -337,10 +337,10 @@ namespace TorbeNia
             btn_RingGlow.IsEnabled = false;
             btn_NoRingGlow.Content = "SELECT";
             btn_NoRingGlow.IsEnabled = true;
-            Properties.Settings.Default.RingGlowTweak = false;
-            Properties.Settings.Default.Save( );
             try {
                 SwapTweakFiles( ring_glow_tweak );
+                Properties.Settings.Default.RingGlowTweak = false;
+                Properties.Settings.Default.Save( );
                 MessageBox.Show("You have sucessfully switched to the Vanilla Ring Glow!", "Launcher::Options", MessageBoxButton.OK, MessageBoxImage.Information);
             } catch (Exception exc) {
                 MessageBox.Show(exc.Message, "Launcher::Options", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -357,10 +357,10 @@ namespace TorbeNia
             btn_NewFloor.IsEnabled = false;
             btn_OldFloor.Content = "SELECT";
             btn_OldFloor.IsEnabled = true;
-            Properties.Settings.Default.FloorTweak = false;
-            Properties.Settings.Default.Save( );
             try {
                 SwapTweakFiles(floor_tweak);
+                Properties.Settings.Default.FloorTweak = false;
+                Properties.Settings.Default.Save( );
                 MessageBox.Show("You have sucessfully switched to the New Floor!", "Launcher::Options", MessageBoxButton.OK, MessageBoxImage.Information);
             } catch (Exception exc) {
                 MessageBox.Show(exc.Message, "Launcher::Options", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -374,10 +374,10 @@ namespace TorbeNia
             btn_OldFloor.IsEnabled = false;
             btn_NewFloor.Content = "SELECT";
             btn_NewFloor.IsEnabled = true;
-            Properties.Settings.Default.FloorTweak = true;
-            Properties.Settings.Default.Save( );
             try {
                 SwapTweakFiles(floor_tweak);
+                Properties.Settings.Default.FloorTweak = true;
+                Properties.Settings.Default.Save( );
                 MessageBox.Show("You have sucessfully switched to the Old Floor!", "Launcher::Options", MessageBoxButton.OK, MessageBoxImage.Information);
             } catch (Exception exc) {
                 MessageBox.Show(exc.Message, "Launcher::Options", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -391,10 +391,10 @@ namespace TorbeNia
             btn_TS_enable.IsEnabled = false;
             btn_TS_disable.Content = "SELECT";
             btn_TS_disable.IsEnabled = true;
-            Properties.Settings.Default.TSTweak = true;
-            Properties.Settings.Default.Save( );
             try {
                 SwapTweakFiles(ts_tweak);
+                Properties.Settings.Default.TSTweak = true;
+                Properties.Settings.Default.Save( );
                 MessageBox.Show("You have sucessfully enabled TS Tweak!", "Launcher::Options", MessageBoxButton.OK, MessageBoxImage.Information);
             } catch (Exception exc) {
                 MessageBox.Show(exc.Message, "Launcher::Options", MessageBoxButton.OK, MessageBoxImage.Error);
@@ -408,10 +408,10 @@ namespace TorbeNia
             btn_TS_enable.IsEnabled = true;
             btn_TS_disable.Content = "SELECTED";
             btn_TS_disable.IsEnabled = false;
-            Properties.Settings.Default.TSTweak = false;
-            Properties.Settings.Default.Save( );
             try {
                 SwapTweakFiles(ts_tweak);
+                Properties.Settings.Default.TSTweak = false;
+                Properties.Settings.Default.Save( );
                 MessageBox.Show("You have sucessfully disabled TS Tweak!", "Launcher::Options", MessageBoxButton.OK, MessageBoxImage.Information);
             } catch (Exception exc) {
                 MessageBox.Show(exc.Message, "Launcher::Options", MessageBoxButton.OK, MessageBoxImage.Error);

@@ -52,13 +52,13 @@ namespace TorbeNia
             return sb.ToString();
         }
 
-        public static int GetFileLength(string File)
+        public static long GetFileLength(string File)
         {
             // FileShare.Read makes the open fail while another handle holds the file for writing.
             FileStream FS = new FileStream(File, FileMode.Open, FileAccess.Read, FileShare.Read);
             long Size = FS.Length;
             FS.Close();
-            return (int)Size;
+            return Size;
         }
     }
 }

@@ -63,10 +63,9 @@ namespace TorbeNia
 
         private void btnConfirm_Click(object sender, RoutedEventArgs e)
         {
-            // A box left untouched still holds its placeholder, and that text is stored as the
-            // value.
-            Username = txtUsername.Text;
-            Password = txtPassword.Password;
+            // A box left untouched still holds its placeholder, which is stored as an empty value.
+            Username = txtUsername.Text == "Username..." ? "" : txtUsername.Text;
+            Password = txtPassword.Password == "Password..." ? "" : txtPassword.Password;
 
             // Listeners run before the dialog closes, so they can read Username and Password while
             // it is still open.

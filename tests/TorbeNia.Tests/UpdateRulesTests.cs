@@ -2,7 +2,7 @@ using System.Collections.Concurrent;
 
 namespace TorbeNia.Tests
 {
-    public class UpdateRulesTests
+    public class UpdateRulesTests : TempFolderTest
     {
         private static VerInfo Info(params (string Name, string Hash)[] files)
         {
@@ -21,6 +21,19 @@ namespace TorbeNia.Tests
             Assert.Equal(new[] { @"data\maps\map1.dat", "game.exe" }, info.Files.Keys.OrderBy(k => k));
             Assert.Equal("abc", info.Files[@"data\maps\map1.dat"].FileHash);
             Assert.Equal(12, info.Files[@"data\maps\map1.dat"].FileLength);
+        }
+
+        [Fact]
+        public void AFileOver2GiBKeepsItsLengthFromTheVersionCheckToTheUpdater()
+        {
+            using (FileStream file = File.Create("big.pak"))
+                file.SetLength(3L << 30);
+
+            // As VersionCheckControl writes the line and the updater parses it.
+            VerInfo info = VerInfo.Parse(new[] { "big.pak,abc," + PackerHelper.GetFileLength("big.pak"), "game.exe,def,34" });
+
+            Assert.Equal(3L << 30, info.Files["big.pak"].FileLength);
+            Assert.Equal(34, info.Files["game.exe"].FileLength);
         }
 
         [Fact]
