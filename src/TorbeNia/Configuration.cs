@@ -124,7 +124,7 @@ namespace TorbeNia
                 XmlDocument xml = new XmlDocument();
                 try
                 {
-                    byte[] fileWeb = IWebClient.DownloadBytes(Configuration.LoadEntry("ServerListUri"));
+                    byte[] fileWeb = WebClientHelper.DownloadBytes(Configuration.LoadEntry("ServerListUri"));
                     // An empty download returns no servers and leaves any saved servers.xml
                     // untouched.
                     if (fileWeb.Length == 0)

@@ -22,7 +22,7 @@ namespace TorbeNia.Patcher_Handlers
 
         public static string FetchServerVerRec()
         {
-            ServerVerRec = IWebClient.DownloadBytes(Configuration.LoadEntry("VerUri"));
+            ServerVerRec = WebClientHelper.DownloadBytes(Configuration.LoadEntry("VerUri"));
             return ReadText(ServerVerRec);
         }
 
@@ -37,7 +37,7 @@ namespace TorbeNia.Patcher_Handlers
         /// </summary>
         public static string[] FetchServerVerInfo()
         {
-            ServerVerInfo = IWebClient.DownloadBytes(Configuration.LoadEntry("VerInfoUri"));
+            ServerVerInfo = WebClientHelper.DownloadBytes(Configuration.LoadEntry("VerInfoUri"));
             return ReadLines(ServerVerInfo);
         }
 
@@ -46,7 +46,7 @@ namespace TorbeNia.Patcher_Handlers
         /// </summary>
         public static string[] FetchServerVerRem()
         {
-            return ReadLines(IWebClient.DownloadBytes(Configuration.LoadEntry("VerRemUri")));
+            return ReadLines(WebClientHelper.DownloadBytes(Configuration.LoadEntry("VerRemUri")));
         }
 
         /// <summary>
@@ -60,7 +60,7 @@ namespace TorbeNia.Patcher_Handlers
             string url = Configuration.LoadEntry("FileBaseUri") + packPath + (string.IsNullOrEmpty(fileHash) ? "" : "?" + fileHash);
             try
             {
-                byte[] data = IWebClient.DownloadBytes(url);
+                byte[] data = WebClientHelper.DownloadBytes(url);
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(packPath)));
                 File.WriteAllBytes(packPath, data);
             }

@@ -545,7 +545,7 @@ namespace TorbeNia
 
             // The selected collection's Key replaces {0} in the URI. This runs on the worker
             // thread.
-            var response = IWebClient.DownloadBytes(string.Format(detailsUri, ServerCollection.SelectedCollection.Key));
+            var response = WebClientHelper.DownloadBytes(string.Format(detailsUri, ServerCollection.SelectedCollection.Key));
             return JsonSerializer.Deserialize<LauncherStats>(response);
         }
 

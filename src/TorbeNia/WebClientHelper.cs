@@ -3,7 +3,7 @@ using System.Windows;
 
 namespace TorbeNia
 {
-    internal class IWebClient
+    internal class WebClientHelper
     {
         public static byte[] DownloadBytes(string url)
         {
