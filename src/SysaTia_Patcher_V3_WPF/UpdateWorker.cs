@@ -78,7 +78,7 @@ namespace SysaTia_Patcher_V3_WPF
                 {
                     Log.PublishDebugLog("Update needed");
                     List<Process> procs;
-                    while ((procs = GetGameProcessses()).Count > 0)
+                    while ((procs = GetGameProcesses()).Count > 0)
                     {
                         MessageBoxResult res = MessageBox.Show("Please close the game before updating\nClick yes to attempt to close the all running instances", "Warning!", MessageBoxButton.YesNoCancel);
                         switch (res)
@@ -614,7 +614,7 @@ namespace SysaTia_Patcher_V3_WPF
         [Out] StringBuilder lpBaseName,
         [In][MarshalAs(UnmanagedType.U4)] int nSize);
 
-        private static List<Process> GetGameProcessses()
+        private static List<Process> GetGameProcesses()
         {
             List<Process> procs = new();
             Process[] processes = Process.GetProcesses();

@@ -86,8 +86,8 @@ namespace TorbeNia
                 } 
                 catch (UnauthorizedAccessException ex)
                 {
-                    WindowsPrincipal pricipal = new(WindowsIdentity.GetCurrent());
-                    bool hasAdministrativeRight = pricipal.IsInRole(WindowsBuiltInRole.Administrator);
+                    WindowsPrincipal principal = new(WindowsIdentity.GetCurrent());
+                    bool hasAdministrativeRight = principal.IsInRole(WindowsBuiltInRole.Administrator);
                     
                     // An administrator still denied the delete most likely has the copy running
                     // already, so elevating again would not help.
