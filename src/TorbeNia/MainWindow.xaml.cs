@@ -18,7 +18,7 @@ using Technewlogic.WpfDialogManagement.Contracts;
 namespace TorbeNia
 {
     public partial class MainWindow : Window     {
-        public enum CommandQueue {
+        public enum QueueCommand {
             RunInstaller,
             RunUpdater,
             VersionCheck,
@@ -30,7 +30,7 @@ namespace TorbeNia
         public string CurrentLauncherFilename;
         public ICommand LblNews_ClickCommand { get; private set; }
 
-        private readonly Queue<CommandQueue> Commands = new Queue<CommandQueue>();
+        private readonly Queue<QueueCommand> Commands = new Queue<QueueCommand>();
         /// <summary>
         /// Thread ids of the current news, by position. Index n belongs to the news labels numbered
         /// n+1.
@@ -84,9 +84,9 @@ namespace TorbeNia
             serverInfoLoaderWorker.WorkerReportsProgress = true;
 
             if (Directory.Exists("system")) {
-                Commands.Enqueue(CommandQueue.RunUpdater);
+                Commands.Enqueue(QueueCommand.RunUpdater);
             } else {
-                Commands.Enqueue(CommandQueue.RunInstaller);
+                Commands.Enqueue(QueueCommand.RunInstaller);
             }
 
             AssemblyName assemblyName = Assembly.GetExecutingAssembly().GetName();
@@ -193,9 +193,9 @@ namespace TorbeNia
         {
             // Converts to the Windows zone "GMT Standard Time", which includes daylight saving.
             // FindSystemTimeZoneById throws if that zone is missing from the system.
-            TimeZoneInfo cetZone = TimeZoneInfo.FindSystemTimeZoneById("GMT Standard Time");
-            DateTime cetTime = TimeZoneInfo.ConvertTime(DateTime.Now, TimeZoneInfo.Local, cetZone);
-            lblServerTime.Content = cetTime.ToString("d MMM yyyy, HH:mm:ss");
+            TimeZoneInfo serverZone = TimeZoneInfo.FindSystemTimeZoneById("GMT Standard Time");
+            DateTime serverTime = TimeZoneInfo.ConvertTime(DateTime.Now, TimeZoneInfo.Local, serverZone);
+            lblServerTime.Content = serverTime.ToString("d MMM yyyy, HH:mm:ss");
         }
         #endregion
         // Server selection generating
@@ -278,7 +278,7 @@ namespace TorbeNia
                     Status("Installation completed");
                     // Installation leads straight into the updater; the queued RunUpdater is
                     // processed immediately.
-                    Commands.Enqueue(CommandQueue.RunUpdater);
+                    Commands.Enqueue(QueueCommand.RunUpdater);
                     ProcessQueueCommand();
                     break;
                 }
@@ -387,7 +387,7 @@ namespace TorbeNia
                     // This only queues the relaunch. It runs when
                     // UpdateWorkerInstance_RunWorkerCompleted calls ProcessQueueCommand, after the
                     // updater thread has ended.
-                    Commands.Enqueue(CommandQueue.Relaunch);
+                    Commands.Enqueue(QueueCommand.Relaunch);
                     break;
                 }
                 case UpdateWorker.UpdateWorkerState.Failed: {
@@ -424,33 +424,33 @@ namespace TorbeNia
         {
             if (Commands.Count != 0)
             {
-                CommandQueue command = Commands.Dequeue();
+                QueueCommand command = Commands.Dequeue();
                 ExecuteQueueCommand(command);
             }
         }
 
-        private void ExecuteQueueCommand(CommandQueue command)
+        private void ExecuteQueueCommand(QueueCommand command)
         {
             switch (command)
             {
-                case CommandQueue.RunInstaller:
+                case QueueCommand.RunInstaller:
                     InstallWorkerInstance.Run();
                     break;
-                case CommandQueue.RunUpdater:
+                case QueueCommand.RunUpdater:
                     // Reset because BtnVersionCheck_MouseDown sets Cancel to true, and a restarted
                     // updater would otherwise see the old request.
                     UpdateWorkerInstance.Cancel = false;
                     UpdateWorkerInstance.RunWorkerAsync();
                     break;
-                case CommandQueue.Relaunch:
+                case QueueCommand.Relaunch:
                     Relaunch();
                     break;
-                case CommandQueue.VersionCheck:
-                    VersionCheckControl versionCheckWindow = new VersionCheckControl();
-                    ICustomContentDialog customDialog = dialogManager.CreateCustomContentDialog(versionCheckWindow, "Version Check", DialogMode.None);
-                    versionCheckWindow.Dialog = customDialog;
-                    versionCheckWindow.WorkerComplete += () => {
-                        Commands.Enqueue(CommandQueue.RunUpdater);
+                case QueueCommand.VersionCheck:
+                    VersionCheckControl versionCheckControl = new VersionCheckControl();
+                    ICustomContentDialog customDialog = dialogManager.CreateCustomContentDialog(versionCheckControl, "Version Check", DialogMode.None);
+                    versionCheckControl.Dialog = customDialog;
+                    versionCheckControl.WorkerComplete += () => {
+                        Commands.Enqueue(QueueCommand.RunUpdater);
                         // If either worker is still running, its RunWorkerCompleted handler
                         // dequeues this RunUpdater later. Calling ProcessQueueCommand here as well
                         // would start a second command while the first is still running.
@@ -722,7 +722,7 @@ namespace TorbeNia
             // Drops any pending installer, updater or relaunch command so that the version check
             // is the only thing left in the queue.
             Commands.Clear();
-            Commands.Enqueue(CommandQueue.VersionCheck);
+            Commands.Enqueue(QueueCommand.VersionCheck);
             // While a worker is busy, the version check stays queued. The busy worker's completion
             // handler calls ProcessQueueCommand and starts it.
             if (UpdateWorkerInstance.IsBusy) {
