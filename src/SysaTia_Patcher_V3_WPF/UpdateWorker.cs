@@ -212,8 +212,8 @@ namespace SysaTia_Patcher_V3_WPF
 
             File.WriteAllLines(Configuration.LoadEntry("LocalVerInfo", null), localVerInfo.Files.Values.Select(x => x.FileName + "," + x.FileHash + "," + x.FileLength));
 
-            VerInfo difference2 = VerInfo.Difference(localVerInfo, serverVerInfo);
-            if (difference2.Files.Count == 0)
+            VerInfo remainingDifference = VerInfo.Difference(localVerInfo, serverVerInfo);
+            if (remainingDifference.Files.Count == 0)
             {
                 Fetcher.SwapVerFiles(null);
                 Log.PublishDebugLog("Patching complete");

@@ -18,12 +18,12 @@ namespace TorbeNia
         /// <summary>
         /// The list is created on the first add and is null until then. Duplicates are kept.
         /// </summary>
-        public static void AddLoadedServerCollection(ServerCollection S)
+        public static void AddLoadedServerCollection(ServerCollection serverCollection)
         {
             if (LoadedServerCollectionList == null)
             { LoadedServerCollectionList = new List<ServerCollection>(); }
 
-            LoadedServerCollectionList.Add(S);
+            LoadedServerCollectionList.Add(serverCollection);
         }
     }
 }
