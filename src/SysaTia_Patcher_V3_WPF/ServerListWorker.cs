@@ -22,9 +22,8 @@ namespace SysaTia_Patcher_V3_WPF
         private void ServerListWorker_DoWork(object sender, System.ComponentModel.DoWorkEventArgs e)
         {
             ServerCollection.LoadedServerCollectionList = null;
-            var worker = (ServerListWorker)sender;
 
-            worker.ReportProgress(0,
+            ReportProgress(0,
                                   new ServerListWorkerProgressState
                                   {
                                       State = ServerListWorkerState.Fetching
@@ -35,7 +34,7 @@ namespace SysaTia_Patcher_V3_WPF
                 ServerCollection.AddLoadedServerCollection(serverCollection);
             }
 
-            worker.ReportProgress(100,
+            ReportProgress(100,
                                   new ServerListWorkerProgressState
                                   {
                                       State = ServerListWorkerState.Finished

@@ -149,11 +149,8 @@ namespace SysaTia_Patcher_V3_WPF
                     state = UpdateWorkerState.FetchingVerInfo,
                 });
 
-            string[] localVerInfoE = Fetcher.FetchLocalVerInfo();
-            string[] serverVerInfoE = Fetcher.FetchServerVerInfo();
-
-            VerInfo localVerInfo = VerInfo.Parse(localVerInfoE);
-            VerInfo serverVerInfo = VerInfo.Parse(serverVerInfoE);
+            VerInfo localVerInfo = VerInfo.Parse(Fetcher.FetchLocalVerInfo());
+            VerInfo serverVerInfo = VerInfo.Parse(Fetcher.FetchServerVerInfo());
             VerInfo difference = VerInfo.Difference(localVerInfo, serverVerInfo);
 
             ReportProgress(0,

@@ -68,8 +68,7 @@ namespace TorbeNia
                 // back to the original name and exits.
                 if (args.Any(arg => arg == "-wait")) return;
 
-                string parent = currentName;
-                Process.Start(new ProcessStartInfo(parent.Substring(0, parent.Length - 2)));
+                Process.Start(new ProcessStartInfo(currentName.Substring(0, currentName.Length - 2)));
                 Environment.Exit(0);
             }
 

@@ -17,8 +17,7 @@ namespace TorbeNia
             }
             var arguments = Configuration.LoadEntry("BaseArguments", "GetActiveWindow");
 
-            var ps = new ProcessStartInfo(game_path, arguments);
-            var process = Process.Start(ps);
+            Process.Start(new ProcessStartInfo(game_path, arguments));
         }
     }
 }

@@ -39,8 +39,8 @@ namespace TorbeNia
                 Source = rtb,
                 //Have to set the width/height -1 to get rid of the white box (else it has AntiAliasing issues)
                 Stretch = Stretch.None, // This will ensure exact size, and keep the image sharp
-                Width = (double)(widthActual - (ensureSize ? 1 : 0)),
-                Height = (double)(heightActual - (ensureSize ? 1 : 0)),
+                Width = widthActual - (ensureSize ? 1 : 0),
+                Height = heightActual - (ensureSize ? 1 : 0),
             };
         }
     }

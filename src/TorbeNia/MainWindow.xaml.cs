@@ -295,14 +295,13 @@ namespace TorbeNia
             string[] Suffix = { "B", "KB", "MB", "GB" };
 
             int i;
-            long dblSByte = 0;
+            long remainder = 0;
 
             // Divides by 1024 while the value is above 1024, stopping at GB. Only the last
             // remainder is kept. For 1536, one division gives 1 with remainder 512, and the result
             // is "1.5 KB". Exactly 1024 stays "1024 B".
             for (i = 0; i + 1 < Suffix.Length && bytes > 1024; i++) {
-                (bytes, long Remainder) = Math.DivRem(bytes, 1024);
-                dblSByte = Remainder;
+                (bytes, remainder) = Math.DivRem(bytes, 1024);
             }
 
             if (i == 0)
@@ -310,7 +309,7 @@ namespace TorbeNia
 
             // The remainder in tenths of the unit is printed after the point. A remainder of 512
             // becomes "5".
-            return $"{bytes}.{(dblSByte * 10 / 1024)} {Suffix[i]}";
+            return $"{bytes}.{remainder * 10 / 1024} {Suffix[i]}";
         }
 
         #endregion

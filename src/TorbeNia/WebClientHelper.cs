@@ -7,15 +7,12 @@ namespace TorbeNia
     {
         public static byte[] DownloadBytes(string url)
         {
-            byte[] data;
             using (WebClient wc = new WebClient())
             {
                 wc.Headers.Add("Accept: text/html, application/xhtml+xml, */*");
                 wc.Headers.Add("User-Agent: Mozilla/5.0 (compatible; MSIE 9.0; Windows NT 6.1; WOW64; Trident/5.0)");
-                 data = wc.DownloadData(url);
+                return wc.DownloadData(url);
             }
-
-            return data;
         }
 
     }
