@@ -622,7 +622,7 @@ namespace SysaTia_Patcher_V3_WPF
                     StringBuilder buffer = new StringBuilder(4096);
                     try
                     {
-                        if (GetModuleFileNameEx(process.Handle, IntPtr.Zero, buffer, 4096) == 0)
+                        if (GetModuleFileNameEx(process.Handle, IntPtr.Zero, buffer, buffer.Capacity) == 0)
                         {
                             continue;
                         }
