@@ -5,19 +5,19 @@ namespace TorbeNia
 {
     internal class ForumThread
     {
-        [System.Text.Json.Serialization.JsonPropertyName("thread_title")]
+        [JsonPropertyName("thread_title")]
         public string ThreadTitle { get; set; }
 
-        [System.Text.Json.Serialization.JsonPropertyName("thread_id")]
+        [JsonPropertyName("thread_id")]
         public int ThreadId { get; set; }
 
-        [System.Text.Json.Serialization.JsonPropertyName("thread_created_at")]
+        [JsonPropertyName("thread_created_at")]
         public string ThreadCreatedAt { get; set; }
 
-        [System.Text.Json.Serialization.JsonPropertyName("thread_author")]
+        [JsonPropertyName("thread_author")]
         public string ThreadAuthor { get; set; }
 
-        [System.Text.Json.Serialization.JsonPropertyName("thread_image")]
+        [JsonPropertyName("thread_image")]
         public string ThreadImage { get; set; }
     }
 }

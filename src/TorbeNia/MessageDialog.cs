@@ -17,7 +17,7 @@ namespace TorbeNia
         public MessageDialog(IDialogHost dialogHost, DialogMode dialogMode, string message, Dispatcher dispatcher)
             : base(dialogHost, dialogMode, dispatcher)
         {
-            InvokeUICall(new Action(() =>
+            InvokeUICall(() =>
             {
                 this._messageTextBlock = new TextBlock
                 {
@@ -27,7 +27,7 @@ namespace TorbeNia
                     TextWrapping = TextWrapping.Wrap
                 };
                 this.SetContent(this._messageTextBlock);
-            }));
+            });
         }
 
         public string Message
@@ -37,18 +37,18 @@ namespace TorbeNia
                 string text = string.Empty;
                 // The getter returns the captured text only if InvokeUICall has run the action
                 // before returning; otherwise the caller gets an empty string.
-                this.InvokeUICall(new Action(() =>
+                this.InvokeUICall(() =>
                     {
                         text = this._messageTextBlock.Text;
-                    }));
+                    });
                 return text;
             }
             set
             {
-                this.InvokeUICall(new Action(() =>
+                this.InvokeUICall(() =>
                     {
                         this._messageTextBlock.Text = value;
-                    }));
+                    });
             }
         }
     }
